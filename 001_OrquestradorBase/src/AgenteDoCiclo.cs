@@ -95,7 +95,7 @@ internal sealed partial class AgenteDoCiclo
         // Up to 500 open cards. Only those that Analise.Classificar rates "elegivel" are
         // considered.
         IReadOnlyList<CardDoJira> fila = await contexto.Jira.Buscar(limite: 500).ConfigureAwait(false);
-        List<CardDoJira> elegiveis = fila.Where(card => Analise.Classificar(card, contexto.Regras).Situacao == "elegivel").ToList();
+        List<CardDoJira> elegiveis = fila.Where(card => Analise.Classificar(card, contexto.Regras).Destino == "elegivel").ToList();
         // Logs the queue size and the eligible keys, comma-separated, before any reservation is
         // tried.
         contexto.Registrar("fila", new Dictionary<string, string>
@@ -139,7 +139,7 @@ internal sealed partial class AgenteDoCiclo
             if (await Reservar(chave).ConfigureAwait(false) is false) continue;
             // The card is read again after reserving, because it may have changed between the
             // listing and the reservation. If it is no longer eligible it is released and skipped.
-            if (Analise.Classificar((await Relido(chave).ConfigureAwait(false)).Card, contexto.Regras).Situacao != "elegivel")
+            if (Analise.Classificar((await Relido(chave).ConfigureAwait(false)).Card, contexto.Regras).Destino != "elegivel")
             {
                 // The release is attempted and any Jira error is ignored; the card is skipped
                 // either way.

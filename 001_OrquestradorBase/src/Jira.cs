@@ -80,6 +80,33 @@ public sealed class Jira : IDisposable
         this.esperar = esperar ?? (segundos => Task.Delay(TimeSpan.FromSeconds(segundos)));
     }
 
+    /// <summary>
+    /// O cliente do Jira do projeto, com o token que o Portal deixou no cofre, já conferido com uma
+    /// chamada. Sem token no cofre, ou com a credencial recusada, dá <see cref="ErroDoJira"/>.
+    /// </summary>
+    public static async Task<Jira> Conectar(string site, string usuario, string projeto, ICofre cofre,
+        IReadOnlyList<string>? precisa = null, string? corrente = null, HttpMessageHandler? rede = null)
+    {
+        ArgumentNullException.ThrowIfNull(cofre);
+        string? token = cofre.Obter(ProjetoPortal.ItemDoJira);
+        if (string.IsNullOrEmpty(token))
+        {
+            throw new ErroDoJira(null, "o token do Jira não está no cofre; importe o projeto de novo");
+        }
+        var cliente = new Jira(site, usuario, token, projeto, precisa, rede);
+        try
+        {
+            if (corrente is not null) await cliente.UsarEnderecoCentral(corrente).ConfigureAwait(false);
+            await cliente.QuemSou().ConfigureAwait(false);
+            return cliente;
+        }
+        catch
+        {
+            cliente.Dispose();
+            throw;
+        }
+    }
+
     /// <summary>A tela do site, SEM barra no fim. O link dos cards usa isto.</summary>
     public string Site { get; }
 
@@ -512,13 +539,13 @@ public sealed class Jira : IDisposable
         var chave = Texto(item["key"]) ?? string.Empty;
         return new CardDoJira(
             Chave: chave,
-            Resumo: Texto(campos["summary"]) ?? string.Empty,
+            Titulo: Texto(campos["summary"]) ?? string.Empty,
             Descricao: Adf.ParaTexto(campos["description"]),
             Status: Texto((campos["status"] as JsonObject)?["name"]),
             Tipo: Texto((campos["issuetype"] as JsonObject)?["name"]),
-            Atribuido: Pessoa(campos["assignee"]),
-            Reportador: Pessoa(campos["reporter"]),
-            Rotulos: Textos(campos["labels"]),
+            Responsavel: Pessoa(campos["assignee"]),
+            Solicitante: Pessoa(campos["reporter"]),
+            Etiquetas: Textos(campos["labels"]),
             Componentes: Nomes(campos["components"]),
             Pai: Texto((campos["parent"] as JsonObject)?["key"]),
             Atualizado: Texto(campos["updated"]),

@@ -691,7 +691,7 @@ public sealed class Maquina : IComandada, IDisposable
                     nome => LerPrompt(promptsLidos, nome),
                     // O mesmo histórico que a máquina compartilha com a ligação.
                     historico: HistoricoCompartilhado(),
-                    executavel: f => Executores.Achar(f) is not null,
+                    instalada: f => Executores.Achar(f) is not null,
                     agora: agora);
                 // Once the client belongs to the context, clearing the local means the catch below
                 // no longer disposes it.

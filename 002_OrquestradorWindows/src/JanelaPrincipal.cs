@@ -162,9 +162,9 @@ sealed partial class JanelaPrincipal : Window
                 ResultadoDaEntrada resultado = await sessao.Entrar(AbrirNoNavegadorDoLogin, cancelar.Token);
                 aviso = resultado.Tipo switch
                 {
-                    Entrada.Sucesso => null,
-                    Entrada.Falha => resultado.Texto,
-                    Entrada.MaquinaForaDeMinhaConta => "Esta máquina não está cadastrada no seu nome no Portal.",
+                    Entrada.Entrou => null,
+                    Entrada.Recusada => resultado.Texto,
+                    Entrada.NaoPareada => "Esta máquina não está cadastrada no seu nome no Portal.",
                     _ => "Entrada cancelada.",
                 };
             }

@@ -82,7 +82,7 @@ internal static class Programa
             aviso => janela?.Dispatcher.Invoke(() => bandeja?.Avisar(aviso.Texto, aviso.PodeAdiar)));
         try
         {
-        var maquina = new Maquina(Homologacao.Portal, "homologacao", nome, dados, versao, cofre, pedirDados: atualizador.Pedir);
+        var maquina = new Maquina(Homologacao.Portal, "homologacao", nome, dados, versao, cofre, atualizar: atualizador.Pedir);
         try
         {
         servidor?.LigarPainel(() => maquina.Painel(servidor.Pagina.AbsoluteUri), maquina.AcaoDaTela);
