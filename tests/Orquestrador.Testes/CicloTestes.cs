@@ -58,6 +58,8 @@ public class CicloTestes
         await Rodar(new AgentesConfig(0, 0, 1));
         Assert.True(await Bancada.Esperar(() => portal.StatusDo("AH-1") == "Feito"));
         Assert.Contains("Exportar o relatório mensal em CSV", Git(portal.Repositorio, "show", "main:cards/AH-1.md"));
+        var capaz = maquina.Painel("http://127.0.0.1/")["capaz"]!;
+        Assert.All(new[] { "claude", "grok", "codex" }, codigo => Assert.True(capaz[codigo]!.GetValue<bool>()));
     }
 
     /// <summary>Um ciclo sobre o projeto importado, com o executor de agentes do próprio teste.</summary>
