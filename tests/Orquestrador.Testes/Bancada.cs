@@ -9,6 +9,10 @@ using Orquestrador.Base;
 using Orquestrador.Stubs;
 using Xunit;
 
+// Git's cross-process lock retries only on the Windows sharing-violation code; on Linux a second
+// git command waiting on it fails at once, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Orquestrador.Testes;
 
 /// <summary>Um cofre em memória, no lugar do cofre do Windows.</summary>
