@@ -1,8 +1,8 @@
 /*
  * Listens for the Portal's signed calls on the address and port it is given and answers one
- * request per TCP connection, each handled on a pool thread. It reads the header block and a body
- * by Content-Length within fixed bounds, gives up on a read after the given time, and answers with
- * what Chamadas.Atender returns. When the Portal's address is given, a connection from any other
+ * request per TCP connection, each handled on a pool thread. It reads the header block as Servidor
+ * does and a body by Content-Length within a fixed bound, gives up on a read after the given time,
+ * and answers with what Chamadas.Atender returns. When the Portal's address is given, a connection from any other
  * address is closed without reaching Chamadas. Abrir throws when the port cannot be opened.
  */
 using System.Globalization;
@@ -15,10 +15,6 @@ namespace Orquestrador.Base;
 /// <summary>A escuta das chamadas assinadas do Portal.</summary>
 public sealed class Escuta : IDisposable
 {
-    /// <summary>
-    /// Upper bound in bytes for the request line plus headers.
-    /// </summary>
-    private const int TetoDoCabecalho = 8192;
     /// <summary>
     /// Largest body accepted; a command is a small JSON object.
     /// </summary>
@@ -124,48 +120,11 @@ public sealed class Escuta : IDisposable
     /// </summary>
     private static PedidoHttp? Ler(NetworkStream fluxo)
     {
-        byte[] buffer = new byte[TetoDoCabecalho];
-        int contagem = 0;
-        int fimDoCabecalho = -1;
-        while (fimDoCabecalho < 0 && contagem < buffer.Length)
-        {
-            int lido = fluxo.Read(buffer, contagem, buffer.Length - contagem);
-            if (lido == 0)
-            {
-                return null;
-            }
-
-            contagem += lido;
-            for (int indice = 0; indice + 3 < contagem; indice++)
-            {
-                if (buffer[indice] == 13 && buffer[indice + 1] == 10 && buffer[indice + 2] == 13 && buffer[indice + 3] == 10)
-                {
-                    fimDoCabecalho = indice;
-                    break;
-                }
-            }
-        }
-
-        if (fimDoCabecalho < 0)
+        // O cabeçalho é lido e interpretado como no servidor do painel.
+        (byte[] cabecalho, byte[] sobra) = Servidor.LerCabecalho(fluxo);
+        if (!Servidor.Pedido.Ler(cabecalho, out string metodo, out string caminho, out _, out var cabecalhos))
         {
             return null;
-        }
-
-        string[] linhas = Encoding.ASCII.GetString(buffer, 0, fimDoCabecalho).Split("\r\n");
-        string[] inicio = linhas[0].Split(' ');
-        if (inicio.Length != 3 || !inicio[1].StartsWith('/'))
-        {
-            return null;
-        }
-
-        var cabecalhos = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (string linha in linhas.Skip(1))
-        {
-            int dois = linha.IndexOf(':');
-            if (dois > 0)
-            {
-                cabecalhos[linha[..dois].Trim()] = linha[(dois + 1)..].Trim();
-            }
         }
 
         int tamanho = 0;
@@ -176,8 +135,8 @@ public sealed class Escuta : IDisposable
         }
 
         byte[] corpo = new byte[tamanho];
-        int jaLido = Math.Min(contagem - (fimDoCabecalho + 4), tamanho);
-        Buffer.BlockCopy(buffer, fimDoCabecalho + 4, corpo, 0, jaLido);
+        int jaLido = Math.Min(sobra.Length, tamanho);
+        Buffer.BlockCopy(sobra, 0, corpo, 0, jaLido);
         while (jaLido < tamanho)
         {
             int lido = fluxo.Read(corpo, jaLido, tamanho - jaLido);
@@ -189,7 +148,7 @@ public sealed class Escuta : IDisposable
             jaLido += lido;
         }
 
-        return new PedidoHttp(inicio[0], inicio[1], cabecalhos, corpo);
+        return new PedidoHttp(metodo, caminho, cabecalhos, corpo);
     }
 
     private static void Escrever(NetworkStream fluxo, int codigo, byte[] corpo)

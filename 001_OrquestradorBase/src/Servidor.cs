@@ -396,7 +396,7 @@ namespace Orquestrador.Base
         /// line at index 90 gives a 90-byte header and 100 − 94 = 6 leftover bytes. The header is
         /// null if the peer closes first or the buffer fills without a blank line.
         /// </summary>
-        static (byte[] Cabecalho, byte[] UltimoIndice) LerCabecalho(NetworkStream fluxo)
+        internal static (byte[] Cabecalho, byte[] UltimoIndice) LerCabecalho(NetworkStream fluxo)
         {
             byte[] buffer = new byte[TetoDoCabecalho];
             int contagem = 0;
@@ -521,7 +521,7 @@ namespace Orquestrador.Base
             }
         }
 
-        static class Pedido
+        internal static class Pedido
         {
             /// <summary>
             /// Decodes the header block as ASCII. The request line must split on single spaces into
