@@ -44,7 +44,7 @@ public sealed class PortalEJira : IAsyncDisposable
         Repositorio = repositorio;
         foreach (JsonObject card in (Jira["cards"] as JsonArray ?? []).OfType<JsonObject>())
         {
-            cards.Add(NovoCard(Texto(card, "chave"), Texto(card, "titulo"), Texto(card, "descricao"), Texto(card, "tipo") ?? "Task", Texto(card, "status")!));
+            cards.Add(NovoCard(Texto(card, "chave"), Texto(card, "titulo"), Texto(card, "descricao"), Texto(card, "tipo") ?? "Task", Texto(card, "status")!, card["etiquetas"] as JsonArray));
         }
         Rotas();
     }
@@ -429,7 +429,7 @@ public sealed class PortalEJira : IAsyncDisposable
         return copia;
     }
 
-    private JsonObject NovoCard(string? chave, string? titulo, string? descricao, string tipo, string status) => new()
+    private JsonObject NovoCard(string? chave, string? titulo, string? descricao, string tipo, string status, JsonArray? etiquetas) => new()
     {
         ["key"] = chave,
         ["fields"] = new JsonObject
@@ -449,7 +449,7 @@ public sealed class PortalEJira : IAsyncDisposable
             ["issuetype"] = new JsonObject { ["name"] = tipo },
             ["assignee"] = null,
             ["reporter"] = new JsonObject { ["accountId"] = Texto(dados["usuario"] as JsonObject, "conta"), ["displayName"] = Texto(dados["usuario"] as JsonObject, "nome") },
-            ["labels"] = new JsonArray(),
+            ["labels"] = etiquetas?.DeepClone() ?? new JsonArray(),
             ["components"] = new JsonArray(),
             ["parent"] = null,
             ["created"] = Agora(),
