@@ -616,8 +616,10 @@ internal sealed partial class AgenteDoCiclo
             if (!await Reservar(resumido.Chave).ConfigureAwait(false)) continue;
 
             // The card is read again after reserving, because it may have been moved while the
-            // reservation was being made.
-            CardCompleto completo = await Relido(resumido.Chave).ConfigureAwait(false);
+            // reservation was being made. A failed read releases the reservation before it rises.
+            CardCompleto completo;
+            try { completo = await Relido(resumido.Chave).ConfigureAwait(false); }
+            catch { await Soltar(resumido.Chave).ConfigureAwait(false); throw; }
             if (!Analise.Igual(completo.Card.Status, fila))
             {
                 try { await Reserva.Liberar(contexto.Jira, resumido.Chave, dono).ConfigureAwait(false); }
@@ -631,6 +633,7 @@ internal sealed partial class AgenteDoCiclo
             // the next card is tried.
             try { await Reserva.Conferir(contexto.Jira, resumido.Chave, dono, contexto.Agora()).ConfigureAwait(false); }
             catch (Reserva.Perdida) { perdida = true; }
+            catch { await Soltar(resumido.Chave).ConfigureAwait(false); throw; }
             if (perdida)
             {
                 try { await Reserva.Liberar(contexto.Jira, resumido.Chave, dono).ConfigureAwait(false); }

@@ -283,14 +283,22 @@ public sealed class Executores(Func<DateTimeOffset>? relogio = null, TimeZoneInf
             // output pipe while still reading input could block both sides.
             Task<string> saida = processo.StandardOutput.ReadToEndAsync(token);
             Task<string> erro = processo.StandardError.ReadToEndAsync(token);
-            if (entrada != null)
+            try
             {
-                await processo.StandardInput.WriteAsync(entrada.AsMemory(), token).ConfigureAwait(false);
-            }
+                if (entrada != null)
+                {
+                    await processo.StandardInput.WriteAsync(entrada.AsMemory(), token).ConfigureAwait(false);
+                }
 
-            // Closing standard input signals end of input. The tools that take the prompt on
-            // stdin, and Codex with "-", wait for this before answering.
-            processo.StandardInput.Close();
+                // Closing standard input signals end of input. The tools that take the prompt on
+                // stdin, and Codex with "-", wait for this before answering.
+                processo.StandardInput.Close();
+            }
+            catch (IOException)
+            {
+                // A tool that exits before reading the whole prompt closes the pipe; its exit
+                // code and its error output then say why.
+            }
 
             Task concluido = processo.WaitForExitAsync(token);
             Task temporizado = Task.Delay(tempo, token);
@@ -545,9 +553,17 @@ public sealed class Executores(Func<DateTimeOffset>? relogio = null, TimeZoneInf
         if (blocos.Count > 0)
         {
             // The fenced body goes through Tolerante first, so raw line breaks inside its strings
-            // do not break parsing. A valid block that is an array or a value becomes a failure.
-            return JsonNode.Parse(Tolerante(blocos[blocos.Count - 1].Groups[1].Value)) as JsonObject
-                ?? throw new FalhaDoAgente("O JSON final do agente precisa ser um objeto.");
+            // do not break parsing. A valid block that is an array or a value becomes a failure,
+            // and so does a body that is empty or not JSON.
+            try
+            {
+                return JsonNode.Parse(Tolerante(blocos[blocos.Count - 1].Groups[1].Value)) as JsonObject
+                    ?? throw new FalhaDoAgente("O JSON final do agente precisa ser um objeto.");
+            }
+            catch (System.Text.Json.JsonException)
+            {
+                throw new FalhaDoAgente("O bloco ```json do agente não é um JSON válido.");
+            }
         }
 
         // Sem fence: vale o último objeto JSON completo no fim do texto.

@@ -134,12 +134,12 @@ public sealed class Maquina : IComandada, IDisposable
 
     /// <summary>
     /// Soltar runs first because SoltarCiclo waits on montagem, which would fail once the semaphore
-    /// is disposed.
+    /// is disposed. A build or release still running in the background keeps it undisposed.
     /// </summary>
     public void Dispose()
     {
         Soltar();
-        montagem.Dispose();
+        if (montagem.Wait(0)) montagem.Dispose();
         GC.SuppressFinalize(this);
     }
 
@@ -156,7 +156,10 @@ public sealed class Maquina : IComandada, IDisposable
             // A second Ligar while the loop is running does nothing.
             if (loop is not null) return;
             fonte = new CancellationTokenSource();
-            loop = Task.Run(() => Rodar(fonte.Token));
+            // The token is read here, under trava, so the task never reads a field that Soltar
+            // or a later Ligar has changed.
+            CancellationToken sinal = fonte.Token;
+            loop = Task.Run(() => Rodar(sinal));
         }
     }
 

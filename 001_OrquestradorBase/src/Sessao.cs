@@ -492,6 +492,13 @@ public sealed partial class Sessao : IDisposable
             Esquecer();
             throw;
         }
+        catch (ErroDoPortal)
+        {
+            // Any other failure leaves the session connected only if it already holds an access
+            // token; the stored refresh token stays for a later try.
+            lock (trava) Conectada = acesso is not null;
+            throw;
+        }
         // The Portal's name for the session, which may be null.
         return Nome;
     }

@@ -1,6 +1,6 @@
 /*
  * Job: run claude/grok/codex and read what they print. Interpretar on each tool's own output format,
- * a usage-limit notice, a timeout and an answer without the final JSON block.
+ * a usage-limit notice, a timeout, an answer without the final JSON block and one whose block is not JSON.
  */
 using Orquestrador.Base;
 using Xunit;
@@ -49,5 +49,8 @@ public class ExecutoresTestes
         var semJson = Assert.Throws<FalhaDoAgente>(() => Ler(Ferramenta.Grok, "{\"text\":\"terminei, sem bloco\"}"));
         Assert.Contains("sem bloco ```json", semJson.Message);
         Assert.NotNull(semJson.Consumo);
+
+        var jsonRuim = Assert.Throws<FalhaDoAgente>(() => Ler(Ferramenta.Grok, "{\"text\":\"Pronto.\\n```json\\n{decisao\\n```\"}"));
+        Assert.NotNull(jsonRuim.Consumo);
     }
 }

@@ -34,6 +34,11 @@ public class SessaoTestes
         (await Bancada.Entrar(portal, pasta, cofre)).Sessao.Dispose();
         using var depois = new Sessao(portal.Endereco, "maquina-teste", pasta, "1.0.0", cofre, Bancada.Rede(portal));
         Assert.True(await depois.Retomar());
+
+        // Sem o Portal a renovação não é aceita: a sessão não fica por conectada e o cofre a guarda.
+        using var semPortal = new Sessao(new Uri("https://127.0.0.1:" + Bancada.PortaLivre() + "/"), "maquina-teste", pasta, "1.0.0", cofre, Bancada.Rede(portal));
+        Assert.False(await semPortal.Retomar());
+        Assert.NotNull(cofre.Obter(Sessao.ItemDaSessao));
     }
 
     [Fact]
