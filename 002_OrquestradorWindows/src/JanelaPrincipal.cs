@@ -358,7 +358,6 @@ sealed partial class JanelaPrincipal : Window
             string raiz = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Agents Hub Orquestrador", "WebView2");
             CoreWebView2Environment ambiente = await CoreWebView2Environment.CreateAsync(null, raiz);
             await Telas.EnsureCoreWebView2Async(ambiente);
-            if (!PodeSeguir(esta)) return; // o dono saiu enquanto o WebView2 aquecia: nada reabre a janela
             CoreWebView2? web = Telas.CoreWebView2;
             if (web == null)
             {
@@ -366,12 +365,14 @@ sealed partial class JanelaPrincipal : Window
                 return;
             }
             // Handlers are attached only here, guarded by webPronto, so each fires once per
-            // navigation.
+            // navigation. They are attached even after a sign-out, so the next opening only
+            // navigates.
             webPronto = true;
             web.NavigationStarting += Navegando;
             web.FrameNavigationStarting += QuadroNavegando;
             web.NewWindowRequested += JanelaNova;
             web.NavigationCompleted += Concluida;
+            if (!PodeSeguir(esta)) return; // o dono saiu enquanto o WebView2 aquecia: nada reabre a janela
             web.Navigate(pagina.AbsoluteUri);
         }
         catch (Exception) { Mostrar("O WebView2 do Windows não está disponível."); }
