@@ -597,17 +597,7 @@ public sealed class Historico
             string? atual = meta.TryGetValue(nome, out string? valor) ? valor : null;
             // A stored value that is not a JSON object, or not JSON at all, is replaced by an empty
             // object before merging.
-            JsonObject base2;
-            try
-            {
-                base2 = atual is null
-                    ? new JsonObject()
-                    : JsonNode.Parse(atual) as JsonObject ?? new JsonObject();
-            }
-            catch (JsonException)
-            {
-                base2 = new JsonObject();
-            }
+            JsonObject base2 = (atual is null ? null : CicloJson.Objeto(atual)) ?? new JsonObject();
 
             foreach (KeyValuePair<string, JsonNode?> campo in patch)
             {
