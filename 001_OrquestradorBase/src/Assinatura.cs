@@ -47,8 +47,8 @@ public static class Assinatura
         {
             // Reads the signer certificate embedded in the file. Only the simple name of the
             // subject is used, not the issuer or the chain, which Confiavel covers.
-            using var contruido = X509Certificate.CreateFromSignedFile(arquivo);
-            using var certificado = new X509Certificate2(contruido);
+            using var assinado = X509Certificate.CreateFromSignedFile(arquivo);
+            using var certificado = new X509Certificate2(assinado);
             return certificado.GetNameInfo(X509NameType.SimpleName, forIssuer: false);
         }
         catch (Exception)
@@ -67,7 +67,7 @@ public static class Assinatura
         var arquivoDeConfianca = IntPtr.Zero;
         try
         {
-            var arquivoDeConfianca_ = new Nativo.ArquivoDeConfianca
+            var estruturaDoArquivo = new Nativo.ArquivoDeConfianca
             {
                 Tamanho = (uint)Marshal.SizeOf<Nativo.ArquivoDeConfianca>(),
                 Caminho = caminho,
@@ -76,7 +76,7 @@ public static class Assinatura
             // it by pointer. false is passed because the block is new and holds nothing to
             // release.
             arquivoDeConfianca = Marshal.AllocHGlobal(Marshal.SizeOf<Nativo.ArquivoDeConfianca>());
-            Marshal.StructureToPtr(arquivoDeConfianca_, arquivoDeConfianca, false);
+            Marshal.StructureToPtr(estruturaDoArquivo, arquivoDeConfianca, false);
 
             var dados = new Nativo.DadosDeConfianca
             {

@@ -839,15 +839,15 @@ public sealed class Executores(Func<DateTimeOffset>? relogio = null, TimeZoneInf
     private static string Tolerante(string texto)
     {
         var limpo = new StringBuilder(texto.Length);
-        // texta is true while inside a string literal, and escape is true right after a backslash
-        // inside one.
-        var texta = false;
+        // dentroDeTexto is true while inside a string literal, and escape is true right after a
+        // backslash inside one.
+        var dentroDeTexto = false;
         var escape = false;
         foreach (char caractere in texto)
         {
             // For example, a raw line break inside "a<LF>b" becomes the two characters \n. Outside
             // strings, and right after a backslash, characters pass through unchanged.
-            if (texta && !escape && caractere is '\r' or '\n' or '\t')
+            if (dentroDeTexto && !escape && caractere is '\r' or '\n' or '\t')
             {
                 limpo.Append(caractere == '\r' ? "\\r" : caractere == '\n' ? "\\n" : "\\t");
                 continue;
@@ -858,7 +858,7 @@ public sealed class Executores(Func<DateTimeOffset>? relogio = null, TimeZoneInf
             {
                 escape = false;
             }
-            else if (caractere == '\\' && texta)
+            else if (caractere == '\\' && dentroDeTexto)
             {
                 // Flags the next character as escaped, so an escaped quote does not end the
                 // string.
@@ -868,7 +868,7 @@ public sealed class Executores(Func<DateTimeOffset>? relogio = null, TimeZoneInf
             {
                 // Every unescaped quote toggles string state. Quotes outside strings are not
                 // expected in valid JSON.
-                texta = !texta;
+                dentroDeTexto = !dentroDeTexto;
             }
         }
 

@@ -597,7 +597,7 @@ public sealed class Historico
             string? atual = meta.TryGetValue(nome, out string? valor) ? valor : null;
             // A stored value that is not a JSON object, or not JSON at all, is replaced by an empty
             // object before merging.
-            JsonObject base2 = (atual is null ? null : CicloJson.Objeto(atual)) ?? new JsonObject();
+            JsonObject mesclado = (atual is null ? null : CicloJson.Objeto(atual)) ?? new JsonObject();
 
             foreach (KeyValuePair<string, JsonNode?> campo in patch)
             {
@@ -605,17 +605,17 @@ public sealed class Historico
                 {
                     // A patch field that is missing or JSON null is written as an explicit null,
                     // not removed.
-                    base2[campo.Key] = TextoJson.Nulo();
+                    mesclado[campo.Key] = TextoJson.Nulo();
                 }
                 else
                 {
-                    // Patch values are cloned before being added to `base2`, so the caller's patch
+                    // Patch values are cloned before being added to `mesclado`, so the caller's patch
                     // object is never modified.
-                    base2[campo.Key] = campo.Value.DeepClone();
+                    mesclado[campo.Key] = campo.Value.DeepClone();
                 }
             }
 
-            string texto = TextoJson.De(base2);
+            string texto = TextoJson.De(mesclado);
             meta[nome] = texto;
             Salvar();
             // Returns a new object parsed from the saved text, so later changes by the caller do
@@ -717,7 +717,7 @@ public sealed class Historico
     /// </summary>
     private static byte[] Corpo(JsonObject linha, string tipo, string projeto, string maquina)
     {
-        JsonObject castrada = new();
+        JsonObject corpo = new();
         foreach (KeyValuePair<string, JsonNode?> campo in linha)
         {
             if (Array.Exists(ForaDoEvento, nome => nome == campo.Key))
@@ -735,49 +735,49 @@ public sealed class Historico
                 continue;
             }
 
-            castrada[campo.Key] = campo.Value.DeepClone();
+            corpo[campo.Key] = campo.Value.DeepClone();
         }
 
         if (tipo == "card")
         {
             // The card's own `tipo` moves to `tipo_card`, because `tipo` is overwritten below with
             // the event type.
-            if (castrada["tipo"] is { } tipoDoCard)
+            if (corpo["tipo"] is { } tipoDoCard)
             {
-                castrada["tipo_card"] = tipoDoCard.DeepClone();
-                castrada.Remove("tipo");
+                corpo["tipo_card"] = tipoDoCard.DeepClone();
+                corpo.Remove("tipo");
             }
 
             // Cards have no `id` column, so the body id is built from the key, for example
             // `card-ABC-1`.
-            castrada["id"] = "card-" + (Texto(linha, "chave") ?? string.Empty);
+            corpo["id"] = "card-" + (Texto(linha, "chave") ?? string.Empty);
         }
         else if (tipo == "execucao")
         {
-            if (castrada["id"] is { } id)
+            if (corpo["id"] is { } id)
             {
-                castrada["execucao_id"] = id.DeepClone();
+                corpo["execucao_id"] = id.DeepClone();
             }
 
             // `agente` in the body is derived from the tool name, not taken from the row. It is
             // removed when the tool is not one of the mapped ones.
             if (AgenteDaFerramenta(Texto(linha, "ferramenta")) is { } agente)
             {
-                castrada["agente"] = agente;
+                corpo["agente"] = agente;
             }
             else
             {
-                castrada.Remove("agente");
+                corpo.Remove("agente");
             }
         }
 
         // Added last, so these three fields always win over any same-named field copied from the
         // row.
-        castrada["tipo"] = tipo;
-        castrada["projeto"] = projeto;
-        castrada["maquina"] = maquina;
+        corpo["tipo"] = tipo;
+        corpo["projeto"] = projeto;
+        corpo["maquina"] = maquina;
 
-        return TextoJson.Bytes(castrada);
+        return TextoJson.Bytes(corpo);
     }
 
     private void Carregar()

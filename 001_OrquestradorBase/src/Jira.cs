@@ -378,9 +378,9 @@ public sealed class Jira : IDisposable
             {
                 if (item is not JsonObject tipo) continue;
                 if (tipo["statuses"] is not JsonArray estados) continue;
-                foreach (var item2 in estados)
+                foreach (var status in estados)
                 {
-                    var nome = Texto((item2 as JsonObject)?["name"]);
+                    var nome = Texto((status as JsonObject)?["name"]);
                     // Deduplication is ordinal: "Done" and "done" both stay, and the first
                     // position seen is kept.
                     if (nome is not null && vistos.Add(nome)) nomes.Add(nome);

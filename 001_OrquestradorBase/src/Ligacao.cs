@@ -358,10 +358,10 @@ public sealed partial class Ligacao : IDisposable
     private async Task<string> EntrarInterno(string endereco)
     {
         // Validation runs before Chave, so a bad address never creates a key in the vault.
-        var endereco0 = ValidarEndereco(endereco);
+        var enderecoValido = ValidarEndereco(endereco);
         var pedido = new JsonObject
         {
-            ["endereco"] = endereco0,
+            ["endereco"] = enderecoValido,
             ["versao"] = versao,
             ["chave"] = Chave(),
         };
@@ -393,7 +393,7 @@ public sealed partial class Ligacao : IDisposable
         // a token, JSON null is stored.
         estado["marca_do_token"] = marca is null ? TextoJson.Nulo() : (JsonNode)marca;
         var atual = Registrar(estado);
-        var mensagem = $"entrada feita ({endereco0}, versão {versao})";
+        var mensagem = $"entrada feita ({enderecoValido}, versão {versao})";
         // Reads the merged state, so a flag left from an earlier pass is honoured here, not just
         // one set in this call.
         if (atual["reentrar"]?.GetValueKind() != JsonValueKind.True || projeto.Length == 0)

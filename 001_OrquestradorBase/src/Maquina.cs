@@ -261,10 +261,10 @@ public sealed class Maquina : IComandada, IDisposable
         // GravarAgentes write.
         lock (trava)
         {
-            var cicloEh = LerCiclo();
+            var dadosDoCiclo = LerCiclo();
             // The machine counts as paused only when "pausada" holds an object; any other value
             // reads as "livre".
-            var pausada = cicloEh["pausada"] is JsonObject;
+            var pausada = dadosDoCiclo["pausada"] is JsonObject;
             // With no project in the folder, the project reads as an empty string, and the agents
             // default to one of each when AgentesConfig.Ler returns null.
             var projeto = ProjetoPortal.ProjetoAtual(pasta) ?? string.Empty;
@@ -272,7 +272,7 @@ public sealed class Maquina : IComandada, IDisposable
                 versao,
                 pausada ? "pausada" : "livre",
                 projeto,
-                AgentesConfig.Ler(cicloEh["agentes"]) ?? new AgentesConfig(1, 1, 1),
+                AgentesConfig.Ler(dadosDoCiclo["agentes"]) ?? new AgentesConfig(1, 1, 1),
                 Array.Empty<ExecucaoAtiva>()));
         }
     }
@@ -883,14 +883,14 @@ public sealed class Maquina : IComandada, IDisposable
         // fields in ciclo.json.
         lock (trava)
         {
-            var cicloEh = LerCiclo();
-            cicloEh["pausada"] = new JsonObject
+            var dadosDoCiclo = LerCiclo();
+            dadosDoCiclo["pausada"] = new JsonObject
                 {
                     ["por"] = "portal",
                     ["motivo"] = motivo,
                     ["em"] = Datas.Iso(agora()),
                 };
-            Sessao.Gravar(pasta, ArquivoDoCiclo, cicloEh);
+            Sessao.Gravar(pasta, ArquivoDoCiclo, dadosDoCiclo);
         }
     }
 
@@ -898,10 +898,10 @@ public sealed class Maquina : IComandada, IDisposable
     {
         lock (trava)
         {
-            var cicloEh = LerCiclo();
+            var dadosDoCiclo = LerCiclo();
             // Removing an absent key changes nothing, but the file is still written.
-            cicloEh.Remove("pausada");
-            Sessao.Gravar(pasta, ArquivoDoCiclo, cicloEh);
+            dadosDoCiclo.Remove("pausada");
+            Sessao.Gravar(pasta, ArquivoDoCiclo, dadosDoCiclo);
         }
     }
 
@@ -909,15 +909,15 @@ public sealed class Maquina : IComandada, IDisposable
     {
         lock (trava)
         {
-            var cicloEh = LerCiclo();
+            var dadosDoCiclo = LerCiclo();
             // The whole "agentes" object is replaced with the three counts.
-            cicloEh["agentes"] = new JsonObject
+            dadosDoCiclo["agentes"] = new JsonObject
                 {
                     ["grok"] = agentes.Grok,
                     ["claude"] = agentes.Claude,
                     ["codex"] = agentes.Codex,
                 };
-            Sessao.Gravar(pasta, ArquivoDoCiclo, cicloEh);
+            Sessao.Gravar(pasta, ArquivoDoCiclo, dadosDoCiclo);
         }
     }
 

@@ -59,12 +59,12 @@ internal static class TextoJson
             return;
         }
 
-        if (no is JsonObject casa)
+        if (no is JsonObject objeto)
         {
             escritor.WriteStartObject();
             // Ordinal order compares UTF-16 code units, so "B" (0x42) comes before "a" (0x61)
             // whatever order the keys were inserted in.
-            foreach (KeyValuePair<string, JsonNode?> campo in casa.OrderBy(c => c.Key, StringComparer.Ordinal))
+            foreach (KeyValuePair<string, JsonNode?> campo in objeto.OrderBy(c => c.Key, StringComparer.Ordinal))
             {
                 escritor.WritePropertyName(campo.Key);
                 Escrever(escritor, campo.Value);
@@ -72,12 +72,12 @@ internal static class TextoJson
 
             escritor.WriteEndObject();
         }
-        else if (no is JsonArray fila)
+        else if (no is JsonArray lista)
         {
             escritor.WriteStartArray();
-            foreach (JsonNode? celula in fila)
+            foreach (JsonNode? item in lista)
             {
-                Escrever(escritor, celula);
+                Escrever(escritor, item);
             }
 
             escritor.WriteEndArray();
