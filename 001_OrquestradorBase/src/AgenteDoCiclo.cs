@@ -151,8 +151,7 @@ internal sealed partial class AgenteDoCiclo
 
             // The first card actually analysed ends the pass, so each pass runs the tool at most
             // once for analysis.
-            ResultadoDaOlhada resultado = await Liberando(chave, () => Analisar(completo, dados, marca)).ConfigureAwait(false);
-            return resultado;
+            return await Liberando(chave, () => Analisar(completo, dados, marca)).ConfigureAwait(false);
         }
 
         return ResultadoDaOlhada.Nada;

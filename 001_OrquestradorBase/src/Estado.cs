@@ -33,8 +33,8 @@ public sealed class EstadoDoCiclo
 
         // A missing file starts from an empty object, and agent settings that are missing or
         // unreadable default to 1, 1, 1.
-        raiz = Sessao.Ler(pasta, "ciclo.json") ?? new JsonObject();
-        agentes = AgentesConfig.Ler(raiz["agentes"]) ?? new AgentesConfig(1, 1, 1);
+        raiz = Sessao.Ler(pasta, Maquina.ArquivoDoCiclo) ?? new JsonObject();
+        agentes = AgentesConfig.Ler(raiz["agentes"]) ?? new AgentesConfig(AgentesConfig.Padrao, AgentesConfig.Padrao, AgentesConfig.Padrao);
 
         // A machine pause is restored only when its "em" parses as a date; the string is kept as
         // read.
@@ -169,7 +169,7 @@ public sealed class EstadoDoCiclo
         // Without a last cycle time the key keeps whatever raiz already held.
         if (ultimoCiclo is { } ultimo) raiz["ultimo_ciclo"] = Datas.Iso(ultimo);
 
-        Sessao.Gravar(pasta, "ciclo.json", raiz);
+        Sessao.Gravar(pasta, Maquina.ArquivoDoCiclo, raiz);
     }
 }
 

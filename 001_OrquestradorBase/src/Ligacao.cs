@@ -532,7 +532,7 @@ public sealed partial class Ligacao : IDisposable
         var segredos = new List<string>();
         // Missing or empty secrets are skipped, since String.Replace throws on an empty search
         // value.
-        foreach (var item in new[] { cofre.Obter(ItemDaChave), cofre.Obter("agents-hub-portal") })
+        foreach (var item in new[] { cofre.Obter(ItemDaChave), cofre.Obter(Sessao.ItemDaMaquina) })
         {
             if (!string.IsNullOrEmpty(item))
             {
@@ -644,7 +644,7 @@ public sealed partial class Ligacao : IDisposable
             var registro = new JsonObject { ["ate"] = data, ["token"] = marca };
             estado["concessao"] = registro;
             // Cloned because registro already belongs to estado.
-            Sessao.Mesclar(pasta, "ligacao.json", new JsonObject { ["concessao"] = registro.DeepClone() });
+            Sessao.Mesclar(pasta, Sessao.ArquivoDaLigacao, new JsonObject { ["concessao"] = registro.DeepClone() });
         }
         return estado;
     }
@@ -679,14 +679,14 @@ public sealed partial class Ligacao : IDisposable
     {
         // The state stores only this marker, never the token. Subir and EntrarInterno compare
         // markers to detect a new token.
-        var token = cofre.Obter("agents-hub-portal");
+        var token = cofre.Obter(Sessao.ItemDaMaquina);
         return !string.IsNullOrEmpty(token) ? Sessao.Marca(token) : null;
     }
 
     /// <summary>Um pedido do transporte: o cabeçalho do token, o JSON e a resposta lida.</summary>
     private async Task<JsonObject> Postar(string caminho, byte[] corpo)
     {
-        var token = cofre.Obter("agents-hub-portal");
+        var token = cofre.Obter(Sessao.ItemDaMaquina);
         if (string.IsNullOrEmpty(token))
         {
             // A missing token fails before any network call.

@@ -272,7 +272,7 @@ public sealed class Maquina : IComandada, IDisposable
                 versao,
                 pausada ? "pausada" : "livre",
                 projeto,
-                AgentesConfig.Ler(dadosDoCiclo["agentes"]) ?? new AgentesConfig(1, 1, 1),
+                AgentesConfig.Ler(dadosDoCiclo["agentes"]) ?? new AgentesConfig(AgentesConfig.Padrao, AgentesConfig.Padrao, AgentesConfig.Padrao),
                 Array.Empty<ExecucaoAtiva>()));
         }
     }
@@ -455,7 +455,7 @@ public sealed class Maquina : IComandada, IDisposable
                             // discovery also waits a full intervalo before trying again.
                             ultimaSubida = em;
                             var ondeOuvir = enderecoFixo ??
-                                            EnderecoPrivado(portal, 8766);
+                                            EnderecoPrivado(portal, Homologacao.PortaDasChamadas);
                             // An address without an explicit port, or one that is not internal
                             // outside the lab, skips both the listener and the registration for
                             // this round.
@@ -645,7 +645,7 @@ public sealed class Maquina : IComandada, IDisposable
             // A cycle already built stays, even if the project in the file has changed. Rodar
             // releases it when it notices the change.
             if (ciclo is not null) return;
-            var dados = Sessao.Ler(pasta, "projeto-portal.json");
+            var dados = Sessao.Ler(pasta, ProjetoPortal.Arquivo);
             var projeto = Texto(dados, "projeto");
             var plano = dados?["jira"] as JsonObject;
             var regras = RegrasDoCiclo.Ler(nome, plano, dados?["parametros"] as JsonObject);
@@ -794,7 +794,7 @@ public sealed class Maquina : IComandada, IDisposable
         // The file is reread on every call, so a change in the Portal parameters takes effect at
         // the next pass.
         JsonNode? valor =
-            ((Sessao.Ler(pasta, "projeto-portal.json")?["parametros"]) as JsonObject)?["ciclointervalomin"];
+            ((Sessao.Ler(pasta, ProjetoPortal.Arquivo)?["parametros"]) as JsonObject)?["ciclointervalomin"];
         if (valor is JsonValue escalar)
         {
             // Examples: 10 gives 10 min, 2.5 gives 2.5 min, and 0, -3 or 0.5 all fall back to 5
@@ -813,7 +813,7 @@ public sealed class Maquina : IComandada, IDisposable
     {
         // "portal_ligacao" holds a JSON object. Invalid JSON, or a value that is not an object, is
         // read as an empty object.
-        var guardado = historico.Meta("portal_ligacao");
+        var guardado = historico.Meta(Ligacao.MetaLigacao);
         var dados = new JsonObject();
         if (!string.IsNullOrEmpty(guardado))
         {

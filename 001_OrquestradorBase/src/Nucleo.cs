@@ -184,7 +184,7 @@ namespace Orquestrador.Base
                     ["intervalo_min"] = intervaloMin,
                     ["portal_url"] = TextoOuNulo(portal),
                     ["projeto"] = TextoOuNulo(projeto),
-                    ["token_keychain"] = "agents-hub-portal",
+                    ["token_keychain"] = Sessao.ItemDaMaquina,
                 },
                 ["autorizadores"] = TextoJson.Nulo(),
                 ["respostas_pendentes"] = new JsonArray(),

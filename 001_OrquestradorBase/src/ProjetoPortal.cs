@@ -299,8 +299,8 @@ public sealed class ProjetoPortal : IDisposable
   {
     // The grant counts only when its token field equals Sessao.Marca of the Portal token currently
     // in the vault. A grant recorded for a different token never reports as expired.
-    var concessao = Sessao.Ler(pasta, "ligacao.json")?["concessao"] as JsonObject;
-    var corrente = cofre.Obter("agents-hub-portal");
+    var concessao = Sessao.Ler(pasta, Sessao.ArquivoDaLigacao)?["concessao"] as JsonObject;
+    var corrente = cofre.Obter(Sessao.ItemDaMaquina);
     // Returns the grant's "ate" instant once it has been reached. A missing file, grant or token,
     // or an unparsable date, yields null.
     return concessao is not null
@@ -568,7 +568,7 @@ public sealed class ProjetoPortal : IDisposable
   {
     // The Portal token is read from the vault on every request. Without it, the request fails
     // before any network use.
-    var token = cofre.Obter("agents-hub-portal")
+    var token = cofre.Obter(Sessao.ItemDaMaquina)
       ?? throw new ErroDoPortal(null, "token do Portal não guardado no cofre ('agents-hub-portal')");
     using var pedido = new HttpRequestMessage(HttpMethod.Get, new Uri(portal, "api/integracoes/v1/" + caminho));
     pedido.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
