@@ -9,6 +9,7 @@ namespace Orquestrador.Windows;
 using System;
 using System.Drawing;
 using System.Windows.Forms;
+using Orquestrador.Base;
 
 /// <summary>
 /// O que não é janela mora na bandeja do Windows: o ícone, o aviso de nova versão e o que dá para fazer sem abrir
@@ -43,7 +44,7 @@ sealed class Bandeja : IDisposable
         icone = new NotifyIcon
         {
             Icon = desenho,
-            Text = "Agents Hub Orquestrador",
+            Text = Instalador.Produto,
             Visible = true,
             ContextMenuStrip = menu,
         };
@@ -64,7 +65,7 @@ sealed class Bandeja : IDisposable
         // Null or empty text still updates the item's visibility but skips the balloon, which is
         // requested for 10000 milliseconds.
         if (!string.IsNullOrEmpty(texto))
-            icone.ShowBalloonTip(10000, "Agents Hub Orquestrador", texto, ToolTipIcon.Info);
+            icone.ShowBalloonTip(10000, Instalador.Produto, texto, ToolTipIcon.Info);
     }
 
     public void Dispose()

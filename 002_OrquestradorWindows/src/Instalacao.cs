@@ -10,6 +10,7 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using Orquestrador.Base;
 
 /// <summary>
 /// O passo que troca o app antigo pelo novo. Não dá para instalar por cima do .exe que está rodando: um
@@ -22,7 +23,7 @@ static class Instalacao
         // Both the log and the working directory use the msi's folder, so msi must be a full path
         // that includes a directory.
         string log = Path.Combine(Path.GetDirectoryName(msi)!, "instalacao.log");
-        string app = Path.Combine(dados, "aplicativo", "AgentsHubOrquestrador.exe");
+        string app = Path.Combine(dados, Instalador.PastaDoAplicativo, Instalador.Exe);
         // For example, a path C:\it's\a.msi becomes 'C:\it''s\a.msi'. SilentlyContinue lets the
         // script go on if this process already exited, and piping msiexec to Out-Null makes
         // PowerShell wait for it before starting the app.

@@ -189,7 +189,7 @@ sealed partial class JanelaPrincipal : Window
         }
         finally
         {
-            cancelar?.Dispose();
+            cancelar.Dispose();
         }
     }
 
@@ -225,7 +225,7 @@ sealed partial class JanelaPrincipal : Window
         // below.
         using (ProjetoPortal projeto = projetoDe(atual))
             falha = await projeto.SincronizarEClonar(Git.AcharPrograma(), PastaDosRepositorios());
-        if (!PodeSeguir(esta) || falha == "sincronização cancelada") return; // saiu da conta no meio: nada a reabrir
+        if (!PodeSeguir(esta) || falha == ProjetoPortal.SincronizacaoCancelada) return; // saiu da conta no meio: nada a reabrir
         // Se o projeto atual mudou enquanto sincronizava, a escolha volta para a tela.
         if (ProjetoPortal.ProjetoAtual(dados) != atual)
         {
@@ -317,7 +317,7 @@ sealed partial class JanelaPrincipal : Window
         {
             // A cancellation shows no text, and neither does a failure that belongs to an older
             // generation or a disconnected session.
-            if (falha != "sincronização cancelada" && PodeSeguir(esta)) AvisoDaEscolha.Text = falha;
+            if (falha != ProjetoPortal.SincronizacaoCancelada && PodeSeguir(esta)) AvisoDaEscolha.Text = falha;
             return;
         }
         // The import must have made this key the current project. Otherwise the method stops

@@ -46,7 +46,7 @@ internal static class Programa
         {
             try
             {
-                servidor = new Servidor(pasta, 8765);
+                servidor = new Servidor(pasta, Homologacao.Porta);
             }
             catch (DirectoryNotFoundException)
             {
@@ -69,7 +69,7 @@ internal static class Programa
         // until the window and tray exist.
         JanelaPrincipal? janela = null;
         Bandeja? bandeja = null;
-        var atualizador = new Atualizador(Homologacao.Portal, "homologacao", versao, dados, Assinatura.DaTeldaTo,
+        var atualizador = new Atualizador(Homologacao.Portal, Homologacao.Ambiente, versao, dados, Assinatura.DaTeldaTo,
             msi =>
             {
                 // Runs the install and the exit on the window's UI thread.
@@ -82,7 +82,7 @@ internal static class Programa
             aviso => janela?.Dispatcher.Invoke(() => bandeja?.Avisar(aviso.Texto, aviso.PodeAdiar)));
         try
         {
-        var maquina = new Maquina(Homologacao.Portal, "homologacao", nome, dados, versao, cofre, atualizar: atualizador.Pedir);
+        var maquina = new Maquina(Homologacao.Portal, Homologacao.Ambiente, nome, dados, versao, cofre, atualizar: atualizador.Pedir);
         try
         {
         servidor?.LigarPainel(() => maquina.Painel(servidor.Pagina.AbsoluteUri), maquina.AcaoDaTela);
