@@ -673,13 +673,13 @@ public sealed class Maquina : IComandada, IDisposable
                 // defaulting to "origin" and the base branch to "main" when they are absent or
                 // empty.
                 var raiz = Path.Combine(pasta, "repositorios");
-                var base2 = Texto(repo, "base");
+                var ramoBase = Texto(repo, "base");
                 var git = new Git(
                     programa,
                     Path.Combine(raiz, projeto),
                     raiz,
                     Texto(repo, "remoto") is { Length: > 0 } r ? r : "origin",
-                    base2 is { Length: > 0 } b ? b : "main");
+                    ramoBase is { Length: > 0 } b ? b : "main");
                 // prompts was checked non-null above, and this copy is what the prompt reader
                 // below captures.
                 var promptsLidos = prompts;
