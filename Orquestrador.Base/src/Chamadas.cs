@@ -188,10 +188,10 @@ public sealed class Chamadas
         var agora = this.agora();
         // The timestamp is in Unix seconds and may differ from now by at most 60 in either
         // direction; for example now 1000.4 accepts 941 to 1060.
-        var agoraS = agora.ToUnixTimeMilliseconds() / 1000.0;
-        var inicioS = (long)Math.Floor(inicio.ToUnixTimeMilliseconds() / 1000.0);
+        var agoraEmSegundos = agora.ToUnixTimeMilliseconds() / 1000.0;
+        var inicioEmSegundos = (long)Math.Floor(inicio.ToUnixTimeMilliseconds() / 1000.0);
         var esperada = Assinatura(chave, pedido.Metodo, pedido.Caminho, momento, id, pedido.Corpo);
-        if (Math.Abs(agoraS - instante) > 60 || instante < inicioS || esperada is null || !Iguais(esperada, assinatura))
+        if (Math.Abs(agoraEmSegundos - instante) > 60 || instante < inicioEmSegundos || esperada is null || !Iguais(esperada, assinatura))
         {
             return 401;
         }
